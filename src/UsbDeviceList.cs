@@ -62,6 +62,7 @@ namespace GenericHid
                 MessageBox.Show("請選擇裝置介面", "錯誤訊息", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
+            gv_data.DataSource = null;
             m_DataTable.Rows.Clear(); //每次都要清除，如果沒有清除，列表內容會顯示重複的
 
             Guid m_InterfaceGuid = new Guid(m_InterfaceName);
@@ -124,8 +125,8 @@ namespace GenericHid
                     m_Index++;
                 } while (m_Result);
 
-                // The grid is bound to the same table every time, so the cleared and refilled rows
-                // replace what was shown.
+                // The grid was unbound before the table was cleared, so binding it again shows the
+                // refilled rows in place of the old ones.
                 gv_data.DataSource = m_DataTable;
                 Marshal.FreeHGlobal(m_InfoBuffer);
                 SetupAPI.SetupDiDestroyDeviceInfoList(m_DeviceInfoSet);

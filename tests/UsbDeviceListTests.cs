@@ -16,18 +16,22 @@ public class UsbDeviceListTests
         Environment.SetEnvironmentVariable("SETUPAPI_DEVICES", path);
     }
 
-    // Shows the dialog, runs act from its message loop, and returns whether act closed it.
+    // Shows the dialog, runs act from its message loop, and returns whether act closed it. What
+    // act throws is thrown here, after the dialog is closed.
     static bool ShowAndClose(UsbDeviceList form, Action<UsbDeviceList> act)
     {
         bool closedByAct = false;
+        Exception thrown = null;
         form.Shown += (sender, e) => form.BeginInvoke((Action)(() =>
         {
-            act(form);
+            try { act(form); } catch (Exception ex) { thrown = ex; }
             closedByAct = form.IsDisposed || !form.Visible;
             if (!closedByAct)
                 form.Close();
         }));
         form.ShowDialog();
+        if (thrown != null)
+            throw thrown;
         return closedByAct;
     }
 
@@ -107,5 +111,31 @@ public class UsbDeviceListTests
         bool closed = ShowAndClose(new UsbDeviceList(info), form => Raise(Find<DataGridView>(form, "gv_data"), "OnKeyDown", new KeyEventArgs(Keys.Escape)));
         Assert.True(closed);
         Assert.Equal(new[] { "a", "b", "c", "d", "e" }, info);
+    }
+
+    [Theory]
+    [InlineData("Reset(R)")]
+    [InlineData("R")]
+    public void ResetShowsTheDevicesPresentNow(string trigger)
+    {
+        UseDevices("USB\\VID_046D&PID_C52B&REV_1201\tHidUsb\tPort_#0002.Hub_#0001");
+        string[] info = new string[5];
+        string[] rows = null;
+        ShowAndClose(new UsbDeviceList(info), form =>
+        {
+            DataGridView grid = Find<DataGridView>(form, "gv_data");
+            UseDevices("USB\\VID_0781&PID_5567&REV_0100\tUSBSTOR\tPort_#0003.Hub_#0001",
+                "USB\\VID_046D&PID_C52B&REV_1201\tHidUsb\tPort_#0002.Hub_#0001");
+            if (trigger == "Reset(R)")
+                Find<Button>(form, "btn_getdevice").PerformClick();
+            else
+                Raise(grid, "OnKeyDown", new KeyEventArgs(Keys.R));
+            rows = Rows(grid);
+            Find<Button>(form, "btn_select").PerformClick();
+        });
+        Assert.Equal(new[] {
+            "0781|5567|0100|Port_#0003.Hub_#0001|USBSTOR",
+            "046D|C52B|1201|Port_#0002.Hub_#0001|HidUsb" }, rows);
+        Assert.Equal(new[] { "0781", "5567", null, null, null }, info);
     }
 }
