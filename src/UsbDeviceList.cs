@@ -74,62 +74,67 @@ namespace GenericHid
                 IntPtr m_InfoBuffer = Marshal.AllocHGlobal(2048);
                 int m_InfoSize = 2048;
                 bool m_Result;
-                // Index counts up from zero until the enumeration call returns false, which ends
-                // the list. The last, failing call adds no row.
-                do{
-                    SP_DEVICE_INTERFACE_DATA m_InterfaceData = new SP_DEVICE_INTERFACE_DATA();
-                    m_InterfaceData.cbSize = Marshal.SizeOf(m_InterfaceData);
-                    m_Result = SetupAPI.SetupDiEnumDeviceInterfaces(m_DeviceInfoSet, IntPtr.Zero, ref m_InterfaceGuid, m_Index, ref m_InterfaceData);
-                    if (m_Result) {
-                        SP_DEVINFO_DATA m_DevInfoData = new SP_DEVINFO_DATA();
-                        m_DevInfoData.cbSize = Marshal.SizeOf(m_DevInfoData);
+                try{
+                    // Index counts up from zero until the enumeration call returns false, which ends
+                    // the list. The last, failing call adds no row.
+                    do{
+                        SP_DEVICE_INTERFACE_DATA m_InterfaceData = new SP_DEVICE_INTERFACE_DATA();
+                        m_InterfaceData.cbSize = Marshal.SizeOf(m_InterfaceData);
+                        m_Result = SetupAPI.SetupDiEnumDeviceInterfaces(m_DeviceInfoSet, IntPtr.Zero, ref m_InterfaceGuid, m_Index, ref m_InterfaceData);
+                        if (m_Result) {
+                            SP_DEVINFO_DATA m_DevInfoData = new SP_DEVINFO_DATA();
+                            m_DevInfoData.cbSize = Marshal.SizeOf(m_DevInfoData);
 
-                        SP_DEVICE_INTERFACE_DETAIL_DATA m_InterfaceDetailData = new SP_DEVICE_INTERFACE_DETAIL_DATA();
-                        // The header size is the 4-byte cbSize field plus one character of the
-                        // path, so 6 under Unicode and 5 under ANSI; SetupAPI checks this value
-                        // against the struct layout it expects.
-                        m_InterfaceDetailData.cbSize = 4 + Marshal.SystemDefaultCharSize;
+                            SP_DEVICE_INTERFACE_DETAIL_DATA m_InterfaceDetailData = new SP_DEVICE_INTERFACE_DETAIL_DATA();
+                            // The header size is 8 in a 64-bit process. In a 32-bit one the struct
+                            // is packed, so it is the 4-byte cbSize field plus one character of the
+                            // path: 6 under Unicode and 5 under ANSI. SetupAPI checks this value
+                            // against the struct layout it expects.
+                            m_InterfaceDetailData.cbSize = IntPtr.Size == 8 ? 8 : 4 + Marshal.SystemDefaultCharSize;
 
-                        Int32 m_RequiredSize = 0;
-                        if (SetupAPI.SetupDiGetDeviceInterfaceDetail(m_DeviceInfoSet, ref m_InterfaceData, ref m_InterfaceDetailData, m_InfoSize, ref m_RequiredSize, ref m_DevInfoData)){
-                            int m_PropertyRegDataType = 0;
-                            int m_RequiredPropertySize = 0;
+                            Int32 m_RequiredSize = 0;
+                            if (SetupAPI.SetupDiGetDeviceInterfaceDetail(m_DeviceInfoSet, ref m_InterfaceData, ref m_InterfaceDetailData, m_InfoSize, ref m_RequiredSize, ref m_DevInfoData)){
+                                int m_PropertyRegDataType = 0;
+                                int m_RequiredPropertySize = 0;
 
-                            m_NewDataRow = m_DataTable.NewRow();
+                                m_NewDataRow = m_DataTable.NewRow();
 
-                            // One 2048-byte buffer is shared by all three property reads, and each
-                            // read overwrites it. A failed read leaves its column empty, but the
-                            // row is still added.
-                            if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_HARDWAREID, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
-                                // The hardware ID property is a multi-string, and this reads only
-                                // up to the first null, so only the first ID is parsed.
-                                m_Buffer = Marshal.PtrToStringAuto(m_InfoBuffer);
-                                m_Buffer = m_Buffer.ToUpper();
-                                // The hardware ID must hold VID_, PID_ and REV_, each followed by
-                                // four characters. Upper-casing first makes the search
-                                // case-insensitive, so "usb\vid_1234&pid_5678&rev_0100" gives
-                                // 1234, 5678 and 0100.
-                                m_NewDataRow["VID"] = m_Buffer.Substring(m_Buffer.IndexOf("VID_") + 4, 4);
-                                m_NewDataRow["PID"] = m_Buffer.Substring(m_Buffer.IndexOf("PID_") + 4, 4);
-                                m_NewDataRow["REV"] = m_Buffer.Substring(m_Buffer.IndexOf("REV_") + 4, 4);
+                                // One 2048-byte buffer is shared by all three property reads, and each
+                                // read overwrites it. A failed read leaves its column empty, but the
+                                // row is still added.
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_HARDWAREID, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                    // The hardware ID property is a multi-string, and this reads only
+                                    // up to the first null, so only the first ID is parsed.
+                                    m_Buffer = Marshal.PtrToStringAuto(m_InfoBuffer);
+                                    m_Buffer = m_Buffer.ToUpper();
+                                    // VID_, PID_ and REV_ are each followed by four characters; a
+                                    // marker the hardware ID lacks, as a root hub's does, leaves
+                                    // its column empty. Upper-casing first makes the search
+                                    // case-insensitive, so "usb\vid_1234&pid_5678&rev_0100" gives
+                                    // 1234, 5678 and 0100.
+                                    if (m_Buffer.Contains("VID_")) m_NewDataRow["VID"] = m_Buffer.Substring(m_Buffer.IndexOf("VID_") + 4, 4);
+                                    if (m_Buffer.Contains("PID_")) m_NewDataRow["PID"] = m_Buffer.Substring(m_Buffer.IndexOf("PID_") + 4, 4);
+                                    if (m_Buffer.Contains("REV_")) m_NewDataRow["REV"] = m_Buffer.Substring(m_Buffer.IndexOf("REV_") + 4, 4);
+                                }
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_SERVICE, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                    m_NewDataRow["SERVICE"] = Marshal.PtrToStringAuto(m_InfoBuffer);
+                                }
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, 13, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                    m_NewDataRow["INFOR"] = Marshal.PtrToStringAuto(m_InfoBuffer);
+                                }
+                                m_DataTable.Rows.Add(m_NewDataRow); 
                             }
-                            if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_SERVICE, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
-                                m_NewDataRow["SERVICE"] = Marshal.PtrToStringAuto(m_InfoBuffer);
-                            }
-                            if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, 13, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
-                                m_NewDataRow["INFOR"] = Marshal.PtrToStringAuto(m_InfoBuffer);
-                            }
-                            m_DataTable.Rows.Add(m_NewDataRow); 
                         }
-                    }
-                    m_Index++;
-                } while (m_Result);
+                        m_Index++;
+                    } while (m_Result);
 
-                // The grid was unbound before the table was cleared, so binding it again shows the
-                // refilled rows in place of the old ones.
-                gv_data.DataSource = m_DataTable;
-                Marshal.FreeHGlobal(m_InfoBuffer);
-                SetupAPI.SetupDiDestroyDeviceInfoList(m_DeviceInfoSet);
+                    // The grid was unbound before the table was cleared, so binding it again shows the
+                    // refilled rows in place of the old ones.
+                    gv_data.DataSource = m_DataTable;
+                } finally {
+                    Marshal.FreeHGlobal(m_InfoBuffer);
+                    SetupAPI.SetupDiDestroyDeviceInfoList(m_DeviceInfoSet);
+                }
             }
         }
 
@@ -146,7 +151,9 @@ namespace GenericHid
 
         private void btn_select_Click(object sender, EventArgs e)
         {
-            // Cells 0 and 1 are VID and PID because of the column order set in the constructor.
+            // Cells 0 and 1 are VID and PID because of the column order set in the constructor. With
+            // no device row current, as when the list is empty, nothing is chosen.
+            if (gv_data.CurrentRow == null || gv_data.CurrentRow.IsNewRow) return;
             tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
             tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
             this.Dispose();
@@ -165,6 +172,7 @@ namespace GenericHid
 
         private void gv_data_DoubleClick(object sender, EventArgs e)
         {
+            if (gv_data.CurrentRow == null || gv_data.CurrentRow.IsNewRow) return;
             tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
             tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
             this.Dispose();
@@ -173,13 +181,13 @@ namespace GenericHid
 
         private void gv_data_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter){
+            if (e.KeyCode == Keys.Enter && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
                 this.Close();
             }
-            if (e.KeyCode == Keys.S){
+            if (e.KeyCode == Keys.S && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
@@ -198,13 +206,13 @@ namespace GenericHid
 
         private void UsbDeviceList_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter){
+            if (e.KeyCode == Keys.Enter && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
                 this.Close();
             }
-            if (e.KeyCode == Keys.S){
+            if (e.KeyCode == Keys.S && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();

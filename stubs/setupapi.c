@@ -49,6 +49,10 @@ int SetupDiEnumDeviceInterfaces(DeviceSet *set, void *deviceInfoData, const void
 
 int SetupDiGetDeviceInterfaceDetail(DeviceSet *set, SP_DEVICE_INTERFACE_DATA *interfaceData, SP_DEVICE_INTERFACE_DETAIL_DATA *detailData, uint32_t detailDataSize, uint32_t *requiredSize, SP_DEVINFO_DATA *devInfoData)
 {
+    /* As SetupAPI, take only the header size of this process's layout: 8 in a 64-bit process, and
+       the 4-byte cbSize and one char in a 32-bit one, where the struct is packed. */
+    if (detailData->cbSize != (sizeof(void *) == 8 ? 8 : 4 + sizeof(char)))
+        return 0;
     devInfoData->DevInst = (uint32_t)interfaceData->Reserved;
     return 1;
 }

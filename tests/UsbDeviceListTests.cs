@@ -85,21 +85,31 @@ public class UsbDeviceListTests
     [InlineData("S")]
     public void SelectWritesTheCurrentRowsVidAndPid(string trigger)
     {
-        UseDevices("USB\\VID_046D&PID_C52B&REV_1201\tHidUsb\tPort_#0002.Hub_#0001",
-            "USB\\VID_0781&PID_5567&REV_0100\tUSBSTOR\tPort_#0003.Hub_#0001");
-        string[] info = new string[5];
-        bool closed = ShowAndClose(new UsbDeviceList(info), form =>
+        void Select(UsbDeviceList form)
         {
             DataGridView grid = Find<DataGridView>(form, "gv_data");
-            grid.CurrentCell = grid.Rows[1].Cells[0];
             if (trigger == "Select(S)")
                 Find<Button>(form, "btn_select").PerformClick();
             else if (trigger == "double-click")
                 Raise(grid, "OnDoubleClick", EventArgs.Empty);
             else
                 Raise(grid, "OnKeyDown", new KeyEventArgs(trigger == "Enter" ? Keys.Enter : Keys.S));
-        });
-        Assert.True(closed);
+        }
+
+        // With no device listed there is nothing to choose: the dialog stays open.
+        UseDevices();
+        string[] info = new string[5];
+        Assert.False(ShowAndClose(new UsbDeviceList(info), Select));
+        Assert.Equal(new string[5], info);
+
+        UseDevices("USB\\VID_046D&PID_C52B&REV_1201\tHidUsb\tPort_#0002.Hub_#0001",
+            "USB\\VID_0781&PID_5567&REV_0100\tUSBSTOR\tPort_#0003.Hub_#0001");
+        Assert.True(ShowAndClose(new UsbDeviceList(info), form =>
+        {
+            DataGridView grid = Find<DataGridView>(form, "gv_data");
+            grid.CurrentCell = grid.Rows[1].Cells[0];
+            Select(form);
+        }));
         Assert.Equal(new[] { "0781", "5567", null, null, null }, info);
     }
 
