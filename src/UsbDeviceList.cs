@@ -149,11 +149,17 @@ namespace GenericHid
             add_getdevice();
         }
 
+        // False when no device row is current, as when the list is empty or the blank row for a new
+        // entry is current; the select handlers then choose nothing.
+        private bool DeviceRowIsCurrent
+        {
+            get { return gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow; }
+        }
+
         private void btn_select_Click(object sender, EventArgs e)
         {
-            // Cells 0 and 1 are VID and PID because of the column order set in the constructor. With
-            // no device row current, as when the list is empty, nothing is chosen.
-            if (gv_data.CurrentRow == null || gv_data.CurrentRow.IsNewRow) return;
+            // Cells 0 and 1 are VID and PID because of the column order set in the constructor.
+            if (!DeviceRowIsCurrent) return;
             tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
             tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
             this.Dispose();
@@ -172,7 +178,7 @@ namespace GenericHid
 
         private void gv_data_DoubleClick(object sender, EventArgs e)
         {
-            if (gv_data.CurrentRow == null || gv_data.CurrentRow.IsNewRow) return;
+            if (!DeviceRowIsCurrent) return;
             tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
             tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
             this.Dispose();
@@ -181,13 +187,13 @@ namespace GenericHid
 
         private void gv_data_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
+            if (e.KeyCode == Keys.Enter && DeviceRowIsCurrent){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
                 this.Close();
             }
-            if (e.KeyCode == Keys.S && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
+            if (e.KeyCode == Keys.S && DeviceRowIsCurrent){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
@@ -206,13 +212,13 @@ namespace GenericHid
 
         private void UsbDeviceList_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
+            if (e.KeyCode == Keys.Enter && DeviceRowIsCurrent){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
                 this.Close();
             }
-            if (e.KeyCode == Keys.S && gv_data.CurrentRow != null && !gv_data.CurrentRow.IsNewRow){
+            if (e.KeyCode == Keys.S && DeviceRowIsCurrent){
                 tmpInfo[0] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[0].Value.ToString();
                 tmpInfo[1] = gv_data.Rows[gv_data.CurrentRow.Index].Cells[1].Value.ToString();
                 this.Dispose();
