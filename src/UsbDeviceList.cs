@@ -102,7 +102,7 @@ namespace GenericHid
                                 // One 2048-byte buffer is shared by all three property reads, and each
                                 // read overwrites it. A failed read leaves its column empty, but the
                                 // row is still added.
-                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_HARDWAREID, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_HARDWAREID, ref m_PropertyRegDataType, m_InfoBuffer, m_InfoSize, ref m_RequiredPropertySize)){
                                     // The hardware ID property is a multi-string, and this reads only
                                     // up to the first null, so only the first ID is parsed.
                                     m_Buffer = Marshal.PtrToStringAuto(m_InfoBuffer);
@@ -116,10 +116,10 @@ namespace GenericHid
                                     if (m_Buffer.Contains("PID_")) m_NewDataRow["PID"] = m_Buffer.Substring(m_Buffer.IndexOf("PID_") + 4, 4);
                                     if (m_Buffer.Contains("REV_")) m_NewDataRow["REV"] = m_Buffer.Substring(m_Buffer.IndexOf("REV_") + 4, 4);
                                 }
-                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_SERVICE, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, SetupAPI.SPDRP_SERVICE, ref m_PropertyRegDataType, m_InfoBuffer, m_InfoSize, ref m_RequiredPropertySize)){
                                     m_NewDataRow["SERVICE"] = Marshal.PtrToStringAuto(m_InfoBuffer);
                                 }
-                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, 13, ref m_PropertyRegDataType, m_InfoBuffer, 2048, ref m_RequiredPropertySize)){
+                                if (SetupAPI.SetupDiGetDeviceRegistryProperty(m_DeviceInfoSet, ref m_DevInfoData, 13, ref m_PropertyRegDataType, m_InfoBuffer, m_InfoSize, ref m_RequiredPropertySize)){
                                     m_NewDataRow["INFOR"] = Marshal.PtrToStringAuto(m_InfoBuffer);
                                 }
                                 m_DataTable.Rows.Add(m_NewDataRow); 
